@@ -11,7 +11,6 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Security;
-using Resto.Front.Api.UI;
 using SyrveSevenRooms.Data;
 using SyrveSevenRooms.Enums;
 using SyrveSevenRooms.Extensions;

@@ -1,0 +1,7 @@
+namespace SyrveSevenRooms.DAL.Entities
+{
+    public abstract class BaseEntity<TKey>
+    {
+        public abstract TKey Id { get; set; }
+    }
+}
