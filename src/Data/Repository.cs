@@ -400,7 +400,7 @@ namespace SyrveSevenRooms.Data
             var now = NowUtc();
             using (var db = CreateContext())
                 return db.Outbox
-                    .Where(o => (o.Status == OutboxStatus.New || o.Status == OutboxStatus.Failed)
+                    .Where(o => (o.Status == OutboxStatus.New || o.Status == OutboxStatus.Pending)
                              && (o.NextRetryAtUtc == null || o.NextRetryAtUtc.CompareTo(now) <= 0))
                     .OrderBy(o => o.CreatedAtUtc)
                     .Take(limit)
