@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Resto.Front.Api;
+using SyrveSevenRooms.DAL;
+using SyrveSevenRooms.Data;
+using SyrveSevenRooms.Enums;
+using SyrveSevenRooms.Services;
+using SyrveSevenRooms.Services.Cfg;
+using SyrveSevenRooms.SevenRoomsApi;
+using SyrveSevenRooms.SevenRoomsApi.DTO.BasketUpdate;
+using SyrveSevenRooms.SevenRoomsApi.DTO.Reservations;
+using Xunit;
+
+namespace SyrveSevenRooms.Tests
+{
+    /// <summary>
+    /// The sync and the till integration joined as the plug-in joins them, over a test's own
+    /// reservation API.
+    /// </summary>
+    public sealed class ReservationSyncTests : IDisposable
+    {
+        private readonly TestTill _till = new TestTill();
+        private readonly Api _api = new Api();
+        private readonly Repository _repo = new Repository();
+        private ReservationSyncService _sync;
+        private SyrveIntegrationService _integration;
+
+        public void Dispose()
+        {
+            _integration?.Dispose();
+            _till.Dispose();
+        }
+
+        private void Start(IntegrationMode mode)
+        {
+            TestTill.Set("Mode", mode.ToString());
+            var settings = new SettingsService();
+            var log = _till.Till.Log;
+            var matcher = new MatchingEngine(settings, _repo, log);
+            var baskets = new BasketUpdateService(_repo, log, settings);
+            _integration = new SyrveIntegrationService(settings, _repo, matcher, baskets, log);
+            _sync = new ReservationSyncService(settings, _api, _repo, matcher, new SyrveOrderFactory(_repo, log), baskets, log);
+            _integration.StartAsync(CancellationToken.None).Wait();
+        }
+
+        private static Reservation Arrived(string id, params string[] tables) => new Reservation
+        {
+            Id = id, Status = "ARRIVED", FirstName = "Ann", LastName = "Lee", ReferenceCode = "REF-" + id,
+            TableNumbers = tables.ToList(), MaxGuests = 2
+        };
+
+        [Fact]
+        public void VisibleModeOpensALinkedOrderOnTheTables()
+        {
+            Start(IntegrationMode.Visible);
+            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "7", "8") } });
+
+            _sync.Tick();
+
+            var order = PluginContext.Operations.GetOrders(false, false).Single();
+            Assert.Equal(new[] { 7, 8 }, order.Tables.Select(t => t.Number));
+            Assert.Equal("r1", PluginContext.Operations.TryGetOrderExternalDataByKey(order, "SevenRoomsPlugin"));
+            var stored = _repo.GetReservation("r1");
+            Assert.Equal(MatchState.Matched, stored.MatchState);
+            Assert.Equal(order.Id.ToString(), stored.SyrveOrderId);
+            Assert.Equal("Ann Lee", stored.GuestName);
+            var add = Outbox().Single(o => o.EventType == OutboxEventType.UpdateReservationAddCheck);
+            Assert.Equal(order.Number.ToString(), add.CheckNumber);
+            Assert.Equal(1, _api.SignIns);
+
+            // A repeated arrival opens nothing more.
+            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "7", "8") } });
+            _sync.Tick();
+            Assert.Single(PluginContext.Operations.GetOrders(false, false));
+            Assert.Equal(1, _api.SignIns);
+        }
+
+        [Fact]
+        public void SilentModeWaitsAndAnOrderOpenedOnTheTableLinks()
+        {
+            Start(IntegrationMode.Silent);
+            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "6") } });
+
+            _sync.Tick();
+
+            Assert.Empty(PluginContext.Operations.GetOrders(false, false));
+            Assert.Equal(MatchState.WaitingTableOpen, _repo.GetReservation("r1").MatchState);
+
+            var order = _till.Till.OpenOrder(6);
+
+            var stored = _repo.GetReservation("r1");
+            Assert.Equal(MatchState.Matched, stored.MatchState);
+            Assert.Equal(order.Number.ToString(), stored.SyrveCheckNumber);
+            Assert.Equal("r1", PluginContext.Operations.TryGetOrderExternalDataByKey(order, "SevenRoomsPlugin"));
+            Assert.Empty(_repo.GetWaitingReservationsByTable("6"));
+
+            // A cancelled booking that is already linked keeps its order.
+            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { new Reservation { Id = "r1", Status = "CANCELED" } } });
+            _sync.Tick();
+            Assert.Equal(MatchState.Matched, _repo.GetReservation("r1").MatchState);
+        }
+
+        [Fact]
+        public void ASecondPageResumesFromTheSavedCursorAndAFinishedSyncStoresItsStart()
+        {
+            Start(IntegrationMode.Silent);
+            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "1") }, Cursor = "page-2" });
+            _api.Pages.Enqueue(null);
+            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r2", "2") } });
+            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation>() });
+
+            _sync.Tick();
+            Assert.Equal("page-2", _repo.GetInProgressCursor("group-1", "venue-1"));
+            Assert.Null(_repo.GetLastSyncTime("group-1", "venue-1"));
+
+            var started = DateTime.UtcNow;
+            _sync.Tick();
+            Assert.Null(_repo.GetInProgressCursor("group-1", "venue-1"));
+            var lastSync = DateTime.Parse(_repo.GetLastSyncTime("group-1", "venue-1")).ToUniversalTime();
+            Assert.InRange(lastSync, started.AddSeconds(-1), DateTime.UtcNow);
+            Assert.NotNull(_repo.GetReservation("r2"));
+
+            _sync.Tick();
+            Assert.Equal(new[] { "- null", "- page-2", "- page-2", "overlap null" },
+                         _api.Searches.Select(s => (s.UpdatedSince == null ? "-" : "overlap") + " " + (s.Cursor ?? "null")));
+            Assert.Equal(lastSync.AddSeconds(-120), DateTime.Parse(_api.Searches[3].UpdatedSince).ToUniversalTime());
+            Assert.Equal(DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), _api.Searches[0].FromDate);
+            Assert.Equal(DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), _api.Searches[0].ToDate);
+        }
+
+        [Fact]
+        public void AWaitPastItsTtlExpires()
+        {
+            TestTill.Set("SilentMatchTtlMinutes", 0);
+            Start(IntegrationMode.Silent);
+            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "9") } });
+
+            _sync.Tick();
+
+            Assert.Equal(MatchState.Expired, _repo.GetReservation("r1").MatchState);
+            _till.Till.OpenOrder(9);
+            Assert.Null(_repo.GetReservation("r1").SyrveOrderId);
+        }
+
+        private static List<DAL.Entities.OutboxEntity> Outbox()
+        {
+            using (var db = new PluginDbContext())
+                return db.Outbox.ToList();
+        }
+
+        private sealed class Search
+        {
+            public string UpdatedSince, Cursor, FromDate, ToDate;
+        }
+
+        /// <summary>Serves queued pages; a null page stands for a failed request.</summary>
+        private sealed class Api : ISevenRoomsClient
+        {
+            public Queue<ReservationsData> Pages { get; } = new Queue<ReservationsData>();
+            public List<Search> Searches { get; } = new List<Search>();
+            public int SignIns { get; private set; }
+
+            public void Authenticate() => SignIns++;
+
+            public ReservationsResponse SearchReservations(string updatedSince, int limit = 400, string cursor = null, string fromDate = null, string toDate = null)
+            {
+                Searches.Add(new Search { UpdatedSince = updatedSince, Cursor = cursor, FromDate = fromDate, ToDate = toDate });
+                var page = Pages.Count > 0 ? Pages.Dequeue() : new ReservationsData { Results = new List<Reservation>() };
+                if (page == null) throw new SevenRoomsApiException("API error: HTTP 503");
+                return new ReservationsResponse { Status = 200, Data = page };
+            }
+
+            public Reservation GetReservation(string reservationId) => throw new NotSupportedException();
+            public void UpdateReservation(string reservationId, Dictionary<string, string> formFields) => throw new NotSupportedException();
+            public void AddCheckNumber(string reservationId, string checkNumber) => throw new NotSupportedException();
+            public void RemoveCheckNumber(string reservationId, string checkNumber) => throw new NotSupportedException();
+            public void UpdateReservationStatus(string reservationId, string status) => throw new NotSupportedException();
+            public void UpdateReservationTables(string reservationId, string tableNumbers) => throw new NotSupportedException();
+            public void UpdateBasket(BasketUpdatePayload payload) => throw new NotSupportedException();
+        }
+    }
+}
