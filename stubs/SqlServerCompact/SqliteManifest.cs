@@ -32,6 +32,11 @@ namespace System.Data.Entity.SqlServerCompact
         <FixedLength DefaultValue=""false"" Constant=""false"" />
       </FacetDescriptions>
     </Type>
+    <Type Name=""datetime"" PrimitiveTypeKind=""DateTime"">
+      <FacetDescriptions>
+        <Precision DefaultValue=""3"" Constant=""true"" />
+      </FacetDescriptions>
+    </Type>
     <Type Name=""binary"" PrimitiveTypeKind=""Binary"">
       <FacetDescriptions>
         <MaxLength Minimum=""1"" Maximum=""2147483647"" DefaultValue=""2147483647"" Constant=""false"" />
@@ -61,6 +66,8 @@ namespace System.Data.Entity.SqlServerCompact
                 case PrimitiveTypeKind.Decimal: return "decimal";
                 case PrimitiveTypeKind.String: return "text";
                 case PrimitiveTypeKind.Binary: return "binary";
+                // Asked for by EF's check for an old history table, on opening an existing database.
+                case PrimitiveTypeKind.DateTime: return "datetime";
                 default: throw new NotSupportedException("No store type for " + kind);
             }
         }

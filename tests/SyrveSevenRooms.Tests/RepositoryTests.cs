@@ -1,4 +1,5 @@
 using System.Linq;
+using SyrveSevenRooms.DAL;
 using SyrveSevenRooms.DAL.Entities;
 using SyrveSevenRooms.Data;
 using SyrveSevenRooms.Enums;
@@ -52,6 +53,17 @@ namespace SyrveSevenRooms.Tests
             Assert.Equal("[\"7\"]", after.SyncedCheckNumbersJson);
             Assert.Equal("r1", _repo.GetReservationByOrderId("order-1").ReservationId);
             Assert.Equal("r1", _repo.GetReservationByCheckNumber("7").ReservationId);
+        }
+
+        [Fact]
+        public void ADatabaseMadeByAnEarlierStartOpensAgain()
+        {
+            _repo.UpsertReservation(Reservation("r1"));
+            // Another spelling of the same file, so that EF migrates it again as a new start does.
+            var file = System.IO.Path.Combine(_till.Directory, "SyrveSevenRooms", ".", "sevenrooms.sdf");
+            var reopened = new Repository(() => new PluginDbContext("Data Source=" + file));
+
+            Assert.Equal(4, reopened.GetReservation("r1").PartySize);
         }
 
         [Fact]
