@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -111,10 +112,10 @@ namespace SyrveSevenRooms.Services
             var lastSync = _repo.GetLastSyncTime(groupId, venueId);
             var updatedSince = lastSync == null
                 ? null
-                : DateTime.Parse(lastSync, null, System.Globalization.DateTimeStyles.AdjustToUniversal)
+                : DateTime.Parse(lastSync, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal)
                     .AddSeconds(-_settings.UpdatedSinceOverlapSec).ToSortable();
-            var fromDate = DateTime.Today.AddDays(-_settings.ReservesCheckDaysAheadAgo).ToString("yyyy-MM-dd");
-            var toDate = DateTime.Today.AddDays(_settings.ReservesCheckDaysAheadAgo).ToString("yyyy-MM-dd");
+            var fromDate = DateTime.Today.AddDays(-_settings.ReservesCheckDaysAheadAgo).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            var toDate = DateTime.Today.AddDays(_settings.ReservesCheckDaysAheadAgo).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             var cursor = _repo.GetInProgressCursor(groupId, venueId);
 
             try
