@@ -1,6 +1,6 @@
 // Stands in for SQL Server Compact's SQL generation: turns EF's command trees into SQLite SQL.
 // Each collection node becomes its own SELECT over its input as a named subquery, with every
-// output column aliased; a structured value's columns are named by their dotted path ("r.id").
+// output column aliased; a join names its inputs' columns by their dotted path ("r.id").
 // Every value goes into the command as a parameter, except in migration statements, which EF runs
 // without parameters.
 using System.Collections.Generic;
@@ -50,10 +50,8 @@ namespace System.Data.Entity.SqlServerCompact
                 case DbInsertCommandTree i:
                 {
                     var table = Table(i.Target);
-                    var sql = i.SetClauses.Count == 0
-                        ? "INSERT INTO " + table + " DEFAULT VALUES"
-                        : "INSERT INTO " + table + " (" + string.Join(", ", i.SetClauses.Cast<DbSetClause>().Select(SetColumn))
-                          + ") VALUES (" + string.Join(", ", i.SetClauses.Cast<DbSetClause>().Select(c => Scalar(c.Value))) + ")";
+                    var sql = "INSERT INTO " + table + " (" + string.Join(", ", i.SetClauses.Cast<DbSetClause>().Select(SetColumn))
+                        + ") VALUES (" + string.Join(", ", i.SetClauses.Cast<DbSetClause>().Select(c => Scalar(c.Value))) + ")";
                     if (i.Returning == null) return sql;
                     // An identity key is read back from the row just inserted.
                     return sql + ";\nSELECT " + Columns(i.Returning) + " FROM " + table + " WHERE rowid = last_insert_rowid()";
@@ -99,26 +97,13 @@ namespace System.Data.Entity.SqlServerCompact
                     return "SELECT " + Columns(p.Projection) + " FROM " + From(p.Input);
                 case DbSortExpression s:
                     return "SELECT * FROM " + From(s.Input) + OrderBy(s.SortOrder);
-                case DbSkipExpression s:
-                    return "SELECT * FROM " + From(s.Input) + OrderBy(s.SortOrder) + " LIMIT -1 OFFSET " + Scalar(s.Count);
                 case DbLimitExpression l:
                     return "SELECT * FROM (" + Query(l.Argument) + ") LIMIT " + Scalar(l.Limit);
-                case DbDistinctExpression d:
-                    return "SELECT DISTINCT * FROM (" + Query(d.Argument) + ")";
                 case DbJoinExpression j:
-                {
-                    var kind = j.ExpressionKind == DbExpressionKind.LeftOuterJoin ? " LEFT JOIN " : " INNER JOIN ";
-                    return "SELECT " + BindingColumns(j.Left, j.Right) + " FROM " + From(j.Left) + kind + From(j.Right)
+                    return "SELECT " + BindingColumns(j.Left, j.Right) + " FROM " + From(j.Left) + " INNER JOIN " + From(j.Right)
                         + " ON " + Scalar(j.JoinCondition);
-                }
-                case DbCrossJoinExpression c:
-                    return "SELECT " + BindingColumns(c.Inputs.ToArray()) + " FROM " + string.Join(" CROSS JOIN ", c.Inputs.Select(From));
                 case DbGroupByExpression g:
                     return GroupBy(g);
-                case DbNewInstanceExpression n:
-                    return string.Join(" UNION ALL ", n.Arguments.Select(a => "SELECT " + Columns(a)));
-                case DbUnionAllExpression u:
-                    return "SELECT * FROM (" + Query(u.Left) + ") UNION ALL SELECT * FROM (" + Query(u.Right) + ")";
                 default:
                     throw new NotSupportedException(e.ExpressionKind.ToString());
             }
@@ -154,28 +139,16 @@ namespace System.Data.Entity.SqlServerCompact
         {
             var function = ((DbFunctionAggregate)aggregate).Function.Name;
             var name = function == "Count" || function == "BigCount" ? "COUNT" : function.ToUpperInvariant();
-            var distinct = ((DbFunctionAggregate)aggregate).Distinct ? "DISTINCT " : "";
-            return name + "(" + distinct + string.Join(", ", aggregate.Arguments.Select(Scalar)) + ")";
+            return name + "(" + string.Join(", ", aggregate.Arguments.Select(Scalar)) + ")";
         }
 
-        /// <summary>The select list of one value: a row's members, or a structured value's leaf columns.</summary>
+        /// <summary>The select list of a row; EF gives the provider rows of primitive values.</summary>
         private string Columns(DbExpression projection)
         {
-            if (projection is DbNewInstanceExpression n && n.ResultType.EdmType is RowType row)
-                return string.Join(", ", row.Properties.Select((p, i) => MemberColumns(p.Name, n.Arguments[i])));
-            if (IsStructured(projection.ResultType))
-                return string.Join(", ", Leaves(projection.ResultType).Select(path => Leaf(projection, path) + " AS " + Quote(path)));
-            return Scalar(projection) + " AS " + Quote("C1");
+            var row = (DbNewInstanceExpression)projection;
+            return string.Join(", ", ((RowType)row.ResultType.EdmType).Properties
+                .Select((p, i) => Scalar(row.Arguments[i]) + " AS " + Quote(p.Name)));
         }
-
-        private string MemberColumns(string name, DbExpression value)
-        {
-            if (!IsStructured(value.ResultType))
-                return Scalar(value) + " AS " + Quote(name);
-            return string.Join(", ", Leaves(value.ResultType).Select(path => Leaf(value, path) + " AS " + Quote(Join(name, path))));
-        }
-
-        private static bool IsStructured(TypeUsage type) => type.EdmType is StructuralType;
 
         /// <summary>The dotted paths of every primitive column in a value of this type.</summary>
         private static IEnumerable<string> Leaves(TypeUsage type)
@@ -197,16 +170,6 @@ namespace System.Data.Entity.SqlServerCompact
                     return Alias(v.VariableName) + "." + Quote(path);
                 case DbPropertyExpression p:
                     return Leaf(p.Instance, Join(p.Property.Name, path));
-                case DbNewInstanceExpression n:
-                {
-                    var dot = path.IndexOf('.');
-                    var head = dot < 0 ? path : path.Substring(0, dot);
-                    var members = ((StructuralType)n.ResultType.EdmType).Members.OfType<EdmProperty>().ToList();
-                    var arg = n.Arguments[members.FindIndex(m => m.Name == head)];
-                    return dot < 0 ? Scalar(arg) : Leaf(arg, path.Substring(dot + 1));
-                }
-                case DbNullExpression _:
-                    return "NULL";
                 default:
                     throw new NotSupportedException(e.ExpressionKind + " as a structured value");
             }
@@ -238,18 +201,8 @@ namespace System.Data.Entity.SqlServerCompact
                     return "(NOT " + Scalar(n.Argument) + ")";
                 case DbIsNullExpression n:
                     return "(" + Scalar(n.Argument) + " IS NULL)";
-                case DbLikeExpression l:
-                    return "(" + Scalar(l.Argument) + " LIKE " + Scalar(l.Pattern)
-                        + (l.Escape is DbNullExpression ? "" : " ESCAPE " + Scalar(l.Escape)) + ")";
                 case DbCastExpression c:
                     return "CAST(" + Scalar(c.Argument) + " AS " + SqliteType(c.ResultType) + ")";
-                case DbCaseExpression c:
-                    return "(CASE" + string.Concat(c.When.Select((w, i) => " WHEN " + Scalar(w) + " THEN " + Scalar(c.Then[i])))
-                        + " ELSE " + Scalar(c.Else) + " END)";
-                case DbIsEmptyExpression x:
-                    return "(NOT EXISTS (" + Query(x.Argument) + "))";
-                case DbElementExpression x:
-                    return "(" + Query(x.Argument) + ")";
                 case DbFunctionExpression f:
                     return Function(f);
                 default:
