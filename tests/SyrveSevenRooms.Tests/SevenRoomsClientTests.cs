@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
@@ -55,6 +56,20 @@ namespace SyrveSevenRooms.Tests
             Assert.Throws<SevenRoomsApiException>(() => _client.Authenticate());
         }
 
+        [Fact]
+        public void ARateLimitedRequestIsSentAgainAfterTheBackoff()
+        {
+            _client.Authenticate();
+            _api.RateLimited = 1;
+            var clock = Stopwatch.StartNew();
+
+            _client.AddCheckNumber("r1", "7");
+
+            Assert.InRange(clock.Elapsed.TotalSeconds, 1.9, 10);
+            var sent = "reservations/r1 token-1 add_check_numbers=7";
+            Assert.Equal(new[] { "auth", sent, sent }, _api.Calls);
+        }
+
         /// <summary>Answers as the reservation API does: tokens from auth, 401 for an expired one.</summary>
         private sealed class Api : HttpMessageHandler
         {
@@ -64,6 +79,7 @@ namespace SyrveSevenRooms.Tests
             public HashSet<string> ExpiredTokens { get; } = new HashSet<string>();
             public HttpStatusCode? FailWith { get; set; }
             public bool WrongSecret { get; set; }
+            public int RateLimited { get; set; }
 
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
             {
@@ -77,7 +93,12 @@ namespace SyrveSevenRooms.Tests
                         : Json(HttpStatusCode.OK, "{\"status\":200,\"data\":{\"token\":\"token-" + ++_tokens + "\"}}");
                 }
                 var token = request.Headers.Authorization?.ToString() ?? string.Join("", request.Headers.GetValues("Authorization"));
-                Calls.Add(path + " " + token);
+                Calls.Add(path + " " + token + (request.Content == null ? "" : " " + await request.Content.ReadAsStringAsync()));
+                if (RateLimited > 0)
+                {
+                    RateLimited--;
+                    return Json((HttpStatusCode)429, "{\"status\":429,\"msg\":\"slow down\"}");
+                }
                 if (ExpiredTokens.Contains(token))
                     return Json(HttpStatusCode.Unauthorized, "{\"status\":401,\"msg\":\"expired\"}");
                 if (FailWith != null)
