@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
 using SyrveSevenRooms.DAL;
 using SyrveSevenRooms.Data;
 using SyrveSevenRooms.Enums;
+using SyrveSevenRooms.Extensions;
 using SyrveSevenRooms.Services;
 using SyrveSevenRooms.Services.Cfg;
 using SyrveSevenRooms.SevenRoomsApi;
@@ -144,10 +146,130 @@ namespace SyrveSevenRooms.Tests
             Assert.Null(_repo.GetReservation("r1").SyrveOrderId);
         }
 
-        private static List<DAL.Entities.OutboxEntity> Outbox()
+        [Fact]
+        public void AMovedOrderStoresItsSortedTablesAndSendsThemOnce()
+        {
+            Start(IntegrationMode.Visible);
+            var order = OpenLinked("r1", "7");
+            var before = Outbox(OutboxEventType.UpdateReservationTables).Count;
+
+            _till.Till.MoveOrder(order, 9, 10);
+            _till.Till.AddProduct(order, "Tea", 2m);
+
+            Assert.Equal("[\"10\",\"9\"]", _repo.GetReservation("r1").SyrveTablesJson);
+            var moved = Outbox(OutboxEventType.UpdateReservationTables).Skip(before).Single();
+            Assert.Equal("r1", moved.ReservationId);
+            Assert.Contains("\"table_numbers\":\"10,9\"", moved.PayloadJson);
+
+            TestTill.Set("SyncTablesToSevenRooms", false);
+            _till.Till.MoveOrder(order, 11);
+            Assert.Equal("[\"11\"]", _repo.GetReservation("r1").SyrveTablesJson);
+            Assert.Equal(before + 1, Outbox(OutboxEventType.UpdateReservationTables).Count);
+        }
+
+        [Fact]
+        public void ClosingALinkedOrderSendsItsBasketAtOnceReleasesTheLockAndCompletesWhenBothSettingsAreOn()
+        {
+            TestTill.Set("BasketDebounceMs", 60000);
+            TestTill.Set("ChangeReserveStatus", true);
+            TestTill.Set("MakeLeft", true);
+            Start(IntegrationMode.Visible);
+            var order = OpenLinked("r1", "7");
+            _repo.SetManualLock("r1", true);
+
+            _till.Till.AddProduct(order, "Steak", 20m);
+            _till.Till.CloseOrder(order);
+
+            var basket = Outbox(OutboxEventType.UpdateBasket).Single();
+            Assert.Equal("r1", basket.ReservationId);
+            Assert.Contains("\"status\":\"CLOSED\"", basket.PayloadJson);
+            Assert.Contains("\"name\":\"Steak\"", basket.PayloadJson);
+            Assert.False(_repo.GetReservation("r1").ManualLock);
+            var complete = Outbox(OutboxEventType.UpdateReservationStatus).Single();
+            Assert.Equal("r1", complete.ReservationId);
+            Assert.Contains("\"status\":\"COMPLETE\"", complete.PayloadJson);
+
+            TestTill.Set("MakeLeft", false);
+            _till.Till.CloseOrder(OpenLinked("r2", "3"));
+            Assert.Equal(2, Outbox(OutboxEventType.UpdateBasket).Count);
+            Assert.Single(Outbox(OutboxEventType.UpdateReservationStatus));
+        }
+
+        [Fact]
+        public void DeletingALinkedOrderSendsOneVoidAndReleasesTheLock()
+        {
+            TestTill.Set("BasketDebounceMs", 0);
+            Start(IntegrationMode.Visible);
+            var order = OpenLinked("r1", "7");
+            _repo.SetManualLock("r1", true);
+            var before = Outbox(OutboxEventType.UpdateBasket).Count;
+
+            _till.Till.DeleteOrder(order);
+
+            var voided = Outbox(OutboxEventType.UpdateBasket).Skip(before).Single();
+            Assert.Equal("r1", voided.ReservationId);
+            Assert.Contains("\"status\":\"VOID\"", voided.PayloadJson);
+            Assert.False(_repo.GetReservation("r1").ManualLock);
+
+            // Unlinked baskets are off by default: an unlinked order's delete sends nothing.
+            _till.Till.DeleteOrder(_till.Till.OpenOrder(4));
+            Assert.Equal(before + 1, Outbox(OutboxEventType.UpdateBasket).Count);
+        }
+
+        [Fact]
+        public void Mode3LinksTheBookingNearestItsStartTimeElseTheFirstToArrive()
+        {
+            Start(IntegrationMode.Silent);
+            Arrive(StartingIn(Arrived("rA", "3"), -180), StartingIn(Arrived("rB", "3"), 20));
+            Assert.Equal("rB", Linked(_till.Till.OpenOrder(3)));
+
+            Arrive(Arrived("rD", "4"));
+            Thread.Sleep(20);
+            Arrive(Arrived("rC", "4"));
+            Assert.Equal("rD", Linked(_till.Till.OpenOrder(4)));
+        }
+
+        [Fact]
+        public void Mode3LinksNoBookingUnderAManualLockUntilTheLockEnds()
+        {
+            Start(IntegrationMode.Silent);
+            Arrive(Arrived("r1", "5"));
+
+            _repo.SetManualLock("r1", true);
+            Assert.Null(Linked(_till.Till.OpenOrder(5)));
+            _repo.SetManualLock("r1", true, DateTime.UtcNow.AddHours(1).ToSortable());
+            Assert.Null(Linked(_till.Till.OpenOrder(5)));
+            _repo.SetManualLock("r1", true, DateTime.UtcNow.AddMinutes(-1).ToSortable());
+            Assert.Equal("r1", Linked(_till.Till.OpenOrder(5)));
+        }
+
+        private void Arrive(params Reservation[] reservations)
+        {
+            _api.Pages.Enqueue(new ReservationsData { Results = reservations.ToList() });
+            _sync.Tick();
+        }
+
+        private IOrder OpenLinked(string id, params string[] tables)
+        {
+            Arrive(Arrived(id, tables));
+            return PluginContext.Operations.GetOrders(false, false).Single(o => Linked(o) == id);
+        }
+
+        private static string Linked(IOrder order) =>
+            PluginContext.Operations.TryGetOrderExternalDataByKey(order, "SevenRoomsPlugin");
+
+        private static Reservation StartingIn(Reservation r, int minutes)
+        {
+            var start = DateTime.Now.AddMinutes(minutes);
+            r.Date = start.ToString("yyyy-MM-dd");
+            r.ArrivalTime = start.ToString("HH:mm:ss");
+            return r;
+        }
+
+        private static List<DAL.Entities.OutboxEntity> Outbox(OutboxEventType? type = null)
         {
             using (var db = new PluginDbContext())
-                return db.Outbox.ToList();
+                return db.Outbox.Where(o => type == null || o.EventType == type).OrderBy(o => o.Id).ToList();
         }
 
         private sealed class Search
