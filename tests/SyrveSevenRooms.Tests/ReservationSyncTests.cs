@@ -57,13 +57,11 @@ namespace SyrveSevenRooms.Tests
         public void VisibleModeOpensALinkedOrderOnTheTables()
         {
             Start(IntegrationMode.Visible);
-            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "7", "8") } });
-
-            _sync.Tick();
+            Poll(Arrived("r1", "7", "8"));
 
             var order = PluginContext.Operations.GetOrders(false, false).Single();
             Assert.Equal(new[] { 7, 8 }, order.Tables.Select(t => t.Number));
-            Assert.Equal("r1", PluginContext.Operations.TryGetOrderExternalDataByKey(order, "SevenRoomsPlugin"));
+            Assert.Equal("r1", Linked(order));
             var stored = _repo.GetReservation("r1");
             Assert.Equal(MatchState.Matched, stored.MatchState);
             Assert.Equal(order.Id.ToString(), stored.SyrveOrderId);
@@ -73,8 +71,7 @@ namespace SyrveSevenRooms.Tests
             Assert.Equal(1, _api.SignIns);
 
             // A repeated arrival opens nothing more.
-            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "7", "8") } });
-            _sync.Tick();
+            Poll(Arrived("r1", "7", "8"));
             Assert.Single(PluginContext.Operations.GetOrders(false, false));
             Assert.Equal(1, _api.SignIns);
         }
@@ -83,9 +80,7 @@ namespace SyrveSevenRooms.Tests
         public void SilentModeWaitsAndAnOrderOpenedOnTheTableLinks()
         {
             Start(IntegrationMode.Silent);
-            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "6") } });
-
-            _sync.Tick();
+            Poll(Arrived("r1", "6"));
 
             Assert.Empty(PluginContext.Operations.GetOrders(false, false));
             Assert.Equal(MatchState.WaitingTableOpen, _repo.GetReservation("r1").MatchState);
@@ -95,12 +90,11 @@ namespace SyrveSevenRooms.Tests
             var stored = _repo.GetReservation("r1");
             Assert.Equal(MatchState.Matched, stored.MatchState);
             Assert.Equal(order.Number.ToString(), stored.SyrveCheckNumber);
-            Assert.Equal("r1", PluginContext.Operations.TryGetOrderExternalDataByKey(order, "SevenRoomsPlugin"));
+            Assert.Equal("r1", Linked(order));
             Assert.Empty(_repo.GetWaitingReservationsByTable("6"));
 
             // A cancelled booking that is already linked keeps its order.
-            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { new Reservation { Id = "r1", Status = "CANCELED" } } });
-            _sync.Tick();
+            Poll(new Reservation { Id = "r1", Status = "CANCELED" });
             Assert.Equal(MatchState.Matched, _repo.GetReservation("r1").MatchState);
         }
 
@@ -137,9 +131,7 @@ namespace SyrveSevenRooms.Tests
         {
             TestTill.Set("SilentMatchTtlMinutes", 0);
             Start(IntegrationMode.Silent);
-            _api.Pages.Enqueue(new ReservationsData { Results = new List<Reservation> { Arrived("r1", "9") } });
-
-            _sync.Tick();
+            Poll(Arrived("r1", "9"));
 
             Assert.Equal(MatchState.Expired, _repo.GetReservation("r1").MatchState);
             _till.Till.OpenOrder(9);
@@ -220,12 +212,12 @@ namespace SyrveSevenRooms.Tests
         public void Mode3LinksTheBookingNearestItsStartTimeElseTheFirstToArrive()
         {
             Start(IntegrationMode.Silent);
-            Arrive(StartingIn(Arrived("rA", "3"), -180), StartingIn(Arrived("rB", "3"), 20));
+            Poll(StartingIn(Arrived("rA", "3"), -180), StartingIn(Arrived("rB", "3"), 20));
             Assert.Equal("rB", Linked(_till.Till.OpenOrder(3)));
 
-            Arrive(Arrived("rD", "4"));
+            Poll(Arrived("rD", "4"));
             Thread.Sleep(20);
-            Arrive(Arrived("rC", "4"));
+            Poll(Arrived("rC", "4"));
             Assert.Equal("rD", Linked(_till.Till.OpenOrder(4)));
         }
 
@@ -233,7 +225,7 @@ namespace SyrveSevenRooms.Tests
         public void Mode3LinksNoBookingUnderAManualLockUntilTheLockEnds()
         {
             Start(IntegrationMode.Silent);
-            Arrive(Arrived("r1", "5"));
+            Poll(Arrived("r1", "5"));
 
             _repo.SetManualLock("r1", true);
             Assert.Null(Linked(_till.Till.OpenOrder(5)));
@@ -243,7 +235,8 @@ namespace SyrveSevenRooms.Tests
             Assert.Equal("r1", Linked(_till.Till.OpenOrder(5)));
         }
 
-        private void Arrive(params Reservation[] reservations)
+        /// <summary>Serves one page of these reservations to the next poll and runs it.</summary>
+        private void Poll(params Reservation[] reservations)
         {
             _api.Pages.Enqueue(new ReservationsData { Results = reservations.ToList() });
             _sync.Tick();
@@ -251,7 +244,7 @@ namespace SyrveSevenRooms.Tests
 
         private IOrder OpenLinked(string id, params string[] tables)
         {
-            Arrive(Arrived(id, tables));
+            Poll(Arrived(id, tables));
             return PluginContext.Operations.GetOrders(false, false).Single(o => Linked(o) == id);
         }
 
