@@ -37,6 +37,13 @@ namespace SyrveSevenRooms.Tests
             Assert.Equal(till.Waiter.Name, basket.EmployeeName);
             Assert.Null(basket.EndTime);
             Assert.NotNull(BasketPayloadBuilder.Build(order, "CLOSED").EndTime);
+
+            // A weighed or fractional amount is sent as it stands, not cut to a whole number.
+            var weighed = till.OpenOrder(5);
+            till.AddProduct(weighed, "Rice", 4m, 0.25m, "Butter", 2m);
+            till.AddCombo(weighed, "Burger", 8m, null, 0m, 0.5m);
+            Assert.Equal(new[] { "Rice:0.25", "Butter:0.25", "Burger:0.5" },
+                         BasketPayloadBuilder.Build(weighed, "OPEN").Items.Select(i => $"{i.Name}:{i.Quantity}"));
         }
 
         [Fact]

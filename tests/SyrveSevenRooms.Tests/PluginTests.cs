@@ -45,8 +45,9 @@ namespace SyrveSevenRooms.Tests
 
             plugin.Dispose();
 
+
             var flushed = Baskets().Single(b => b.CheckNumber == open.Number.ToString());
-            Assert.Contains("\"name\":\"Tea\",\"quantity\":2,\"price\":2.0", flushed.PayloadJson);
+            Assert.Contains("\"name\":\"Tea\",\"quantity\":2.0,\"price\":2.0", flushed.PayloadJson);
             Assert.Contains("\"table_no\":\"5\"", flushed.PayloadJson);
         }
 

@@ -31,7 +31,7 @@ namespace SyrveSevenRooms.Services.BasketItemMapping
             yield return new BasketItem
             {
                 Name = component.Product?.Name ?? "Unknown",
-                Quantity = (int)parentAmount,
+                Quantity = parentAmount,
                 Price = component.Price,
                 Type = "compound",
             };

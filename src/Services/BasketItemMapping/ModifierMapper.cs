@@ -24,7 +24,7 @@ namespace SyrveSevenRooms.Services.BasketItemMapping
                     result = new BasketItem
                     {
                         Name = m.Product?.Name ?? "Unknown modifier",
-                        Quantity = (int)m.Amount,
+                        Quantity = m.Amount,
                         Price = m.Price,
                         Type = "modifier",
                     };

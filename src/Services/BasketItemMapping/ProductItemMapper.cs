@@ -11,7 +11,7 @@ namespace SyrveSevenRooms.Services.BasketItemMapping
             yield return new BasketItem
             {
                 Name = item.Product?.Name ?? "Unknown",
-                Quantity = (int)item.Amount,
+                Quantity = item.Amount,
                 Price = item.Price,
                 Type = "product",
             };

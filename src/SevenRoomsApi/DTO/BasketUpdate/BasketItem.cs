@@ -12,7 +12,7 @@ namespace SyrveSevenRooms.SevenRoomsApi.DTO.BasketUpdate
         public string Name { get; set; }
 
         [JsonProperty("quantity")]
-        public int Quantity { get; set; }
+        public decimal Quantity { get; set; }
 
         [JsonProperty("price")]
         public decimal Price { get; set; }
