@@ -50,11 +50,13 @@ namespace SyrveSevenRooms.Services
             if (reservationId == null && !_settings.SendUnlinkedBaskets)
                 return;
 
-            // A closed basket is final and skips the debounce. Cancelling the timer keeps an older
-            // debounced basket from being sent by it after the final one.
+            // A closed basket is final and skips the debounce. Cancelling the timer and dropping the
+            // pending basket keep an older debounced basket from being sent after the final one.
             if (basket.Status == "CLOSED")
             {
                 CancelDebounceTimer(checkKey);
+                _pendingBaskets.TryRemove(checkKey, out _);
+                _pendingReservationIds.TryRemove(checkKey, out _);
                 EnqueueBasketUpdate(reservationId, basket);
                 return;
             }
@@ -121,10 +123,11 @@ namespace SyrveSevenRooms.Services
         public void FlushAll()
         {
             // Iterates over a snapshot because FlushBasket removes entries from the dictionary. A
-            // failing check is skipped so the rest are still flushed.
+            // failing check is logged and skipped so the rest are still flushed.
             foreach (var checkKey in new List<string>(_pendingBaskets.Keys))
             {
-                try { FlushBasket(checkKey); } catch { }
+                try { FlushBasket(checkKey); }
+                catch (Exception ex) { PluginLog.DebugWarn(_log, $"Flush error for check {checkKey}: {ex.Message}"); }
             }
 
             foreach (var kvp in _debounceTimers)

@@ -45,7 +45,8 @@ namespace SyrveSevenRooms.Tests
 
             plugin.Dispose();
 
-
+            // The Soup basket still waiting when the order closed is not sent after its CLOSED one.
+            Assert.Single(Baskets(), b => b.CheckNumber == closed.Number.ToString());
             var flushed = Baskets().Single(b => b.CheckNumber == open.Number.ToString());
             Assert.Contains("\"name\":\"Tea\",\"quantity\":2.0,\"price\":2.0", flushed.PayloadJson);
             Assert.Contains("\"table_no\":\"5\"", flushed.PayloadJson);
