@@ -206,9 +206,8 @@ namespace SyrveSevenRooms.Services
 
                 _log.DebugInfo($"Mode 3: Set external data on order {order.Number} -> reservation {match.ReservationId}");
 
-                // These are unsorted, unlike in DetectTableChange, so a multi-table order may
-                // later register one table change purely from ordering.
-                var tables = order.Tables?.Select(t => t.Number.ToString()).ToList();
+                // Sorted as in DetectTableChange, so the same tables later compare as unchanged.
+                var tables = order.Tables?.Select(t => t.Number.ToString()).OrderBy(x => x).ToList();
                 if (tables?.Count > 0)
                     _repo.UpdateSyrveTables(match.ReservationId, JsonConvert.SerializeObject(tables));
             }
