@@ -200,7 +200,7 @@ namespace SyrveSevenRooms.Services
             {
                 var creds = Resto.Front.Api.PluginContext.Operations.GetCredentials();
                 var es = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
-                es.AddOrderExternalData("SevenRoomsPlugin",
+                es.AddOrderExternalData(SettingsService.ExternalDataKey,
                     new ExternalDataItem(match.ReservationId, false), order);
                 Resto.Front.Api.PluginContext.Operations.SubmitChanges(es, creds);
 
@@ -305,7 +305,7 @@ namespace SyrveSevenRooms.Services
         {
             try
             {
-                var externalData = Resto.Front.Api.PluginContext.Operations.TryGetOrderExternalDataByKey(order, "SevenRoomsPlugin");
+                var externalData = Resto.Front.Api.PluginContext.Operations.TryGetOrderExternalDataByKey(order, SettingsService.ExternalDataKey);
                 if (!string.IsNullOrEmpty(externalData))
                     return externalData;
 
@@ -317,7 +317,7 @@ namespace SyrveSevenRooms.Services
                     {
                         var creds2 = Resto.Front.Api.PluginContext.Operations.GetCredentials();
                         var es2 = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
-                        es2.AddOrderExternalData("SevenRoomsPlugin",
+                        es2.AddOrderExternalData(SettingsService.ExternalDataKey,
                             new ExternalDataItem(match.ReservationId, false), order);
                         Resto.Front.Api.PluginContext.Operations.SubmitChanges(es2, creds2);
                         _log.DebugInfo($"Deferred external data set on order {order.Number} -> reservation {match.ReservationId}");

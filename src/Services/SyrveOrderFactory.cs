@@ -11,6 +11,7 @@ using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Data.Security;
 using SyrveSevenRooms.Data;
 using SyrveSevenRooms.Extensions;
+using SyrveSevenRooms.Services.Cfg;
 
 namespace SyrveSevenRooms.Services
 {
@@ -76,7 +77,7 @@ namespace SyrveSevenRooms.Services
             var order = changeResult.Get(newOrder);
 
             var editSession2 = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
-            editSession2.AddOrderExternalData("SevenRoomsPlugin",
+            editSession2.AddOrderExternalData(SettingsService.ExternalDataKey,
                 new ExternalDataItem(reservationId, false), order);
             Resto.Front.Api.PluginContext.Operations.SubmitChanges(editSession2, credentials);
 
