@@ -315,16 +315,16 @@ namespace SyrveSevenRooms.Services
                 {
                     try
                     {
-                        var creds2 = Resto.Front.Api.PluginContext.Operations.GetCredentials();
-                        var es2 = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
-                        es2.AddOrderExternalData(SettingsService.ExternalDataKey,
+                        var creds = Resto.Front.Api.PluginContext.Operations.GetCredentials();
+                        var es = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
+                        es.AddOrderExternalData(SettingsService.ExternalDataKey,
                             new ExternalDataItem(match.ReservationId, false), order);
-                        Resto.Front.Api.PluginContext.Operations.SubmitChanges(es2, creds2);
+                        Resto.Front.Api.PluginContext.Operations.SubmitChanges(es, creds);
                         _log.DebugInfo($"Deferred external data set on order {order.Number} -> reservation {match.ReservationId}");
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        _log.DebugWarn($"Failed deferred external data for order {order.Number}: {ex2.Message}");
+                        _log.DebugWarn($"Failed deferred external data for order {order.Number}: {ex.Message}");
                     }
                     // Returned even when the write-back failed.
                     return match.ReservationId;

@@ -33,7 +33,7 @@ namespace SyrveSevenRooms.Services
         {
             var credentials = Resto.Front.Api.PluginContext.Operations.GetCredentials();
 
-            var tables = Resto.Front.Api.PluginContext.Operations.GetTerminalsGroupRestaurantSections(
+            var sections = Resto.Front.Api.PluginContext.Operations.GetTerminalsGroupRestaurantSections(
                 Resto.Front.Api.PluginContext.Operations.GetHostTerminalsGroup());
 
             var syrveTables = new List<ITable>();
@@ -41,7 +41,7 @@ namespace SyrveSevenRooms.Services
             // are silently skipped.
             foreach (var tableNum in tableNumbers)
             {
-                foreach (var section in tables)
+                foreach (var section in sections)
                 {
                     var syrveTable = section.Tables.FirstOrDefault(t => t.Number.ToString() == tableNum);
                     if (syrveTable != null) { syrveTables.Add(syrveTable); break; }
@@ -64,11 +64,11 @@ namespace SyrveSevenRooms.Services
 
             // Add guest name so Syrve shows who this check is for
             var reservation = _repo.GetReservation(reservationId);
-            string guestKey = reservation != null && !string.IsNullOrEmpty(reservation.GuestName)
+            string guestName = reservation != null && !string.IsNullOrEmpty(reservation.GuestName)
                 ? reservation.GuestName : null;
-            // Called even when guestKey is null, that is, when the reservation or guest name is
+            // Called even when guestName is null, that is, when the reservation or guest name is
             // missing.
-            editSession.AddOrderGuest(guestKey, newOrder);
+            editSession.AddOrderGuest(guestName, newOrder);
 
             // The order must be submitted before external data can be attached, so this uses two
             // separate sessions. If the second submit fails, the order exists without the
@@ -76,10 +76,10 @@ namespace SyrveSevenRooms.Services
             var changeResult = Resto.Front.Api.PluginContext.Operations.SubmitChanges(editSession, credentials);
             var order = changeResult.Get(newOrder);
 
-            var editSession2 = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
-            editSession2.AddOrderExternalData(SettingsService.ExternalDataKey,
+            var externalDataSession = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
+            externalDataSession.AddOrderExternalData(SettingsService.ExternalDataKey,
                 new ExternalDataItem(reservationId, false), order);
-            Resto.Front.Api.PluginContext.Operations.SubmitChanges(editSession2, credentials);
+            Resto.Front.Api.PluginContext.Operations.SubmitChanges(externalDataSession, credentials);
 
             _log.DebugInfo($"Created Syrve order {order.Id} (check {order.Number}) for reservation {reservationId}");
 
