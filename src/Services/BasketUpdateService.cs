@@ -110,14 +110,10 @@ namespace SyrveSevenRooms.Services
                 $"Check {checkKey} voided, sent VOID basket" +
                 (reservationId != null ? $" for reservation {reservationId}" : ""));
 
-            // Copies are captured for the continuation. After 10 seconds the key is released so
-            // the check can be sent again; nothing waits on this.
-            var voidedChecks = _voidedChecks;
-            string ck = checkKey;
-            System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(10)).ContinueWith(_ =>
-            {
-                return voidedChecks.TryRemove(ck, out byte _);
-            });
+            // After 10 seconds the key is released so the check can be sent again; nothing waits
+            // on this.
+            System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(10))
+                .ContinueWith(t => _voidedChecks.TryRemove(checkKey, out _));
         }
 
         public void FlushAll()
