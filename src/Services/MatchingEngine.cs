@@ -50,13 +50,13 @@ namespace SyrveSevenRooms.Services
             if (!_arrivedStatuses.Contains(newStatus))
             {
                 // A status that is not an arrival withdraws a pending table wait.
-                if (existing.MatchState == Enums.MatchState.WaitingTableOpen)
+                if (existing.MatchState == MatchState.WaitingTableOpen)
                     return StatusTransitionDecision.ClearWait;
                 return StatusTransitionDecision.NoAction;
             }
 
             // Repeated arrival events do not reopen an order or restart the wait TTL.
-            if (existing.MatchState == Enums.MatchState.Matched || existing.MatchState == Enums.MatchState.WaitingTableOpen)
+            if (existing.MatchState == MatchState.Matched || existing.MatchState == MatchState.WaitingTableOpen)
                 return StatusTransitionDecision.NoAction;
 
             // A reservation that already has an order but is not matched is left alone instead of
@@ -73,7 +73,7 @@ namespace SyrveSevenRooms.Services
             var utcNow = DateTime.UtcNow;
             var firstArrivedAt = utcNow.ToSortable();
 
-            if (_settings.Mode == Enums.IntegrationMode.Visible)
+            if (_settings.Mode == IntegrationMode.Visible)
                 return StatusTransitionDecision.OpenOrder(resolvedTables, firstArrivedAt);
 
             // Silent mode waits for a table to open. With a 30-minute TTL and an arrival at 18:00
@@ -85,7 +85,7 @@ namespace SyrveSevenRooms.Services
         public ReservationEntity? TryMatchForTable(string tableNumber)
         {
             // Only Silent mode matches reservations to opened tables.
-            if (_settings.Mode != Enums.IntegrationMode.Silent)
+            if (_settings.Mode != IntegrationMode.Silent)
                 return null;
 
             var waiting = _repo.GetWaitingReservationsByTable(tableNumber);

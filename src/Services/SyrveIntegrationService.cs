@@ -67,7 +67,7 @@ namespace SyrveSevenRooms.Services
                 // Runs before the subscriptions so that orders already open at startup count as
                 // known and are never auto-linked to a booking. If loading fails, startup still
                 // continues with an empty set.
-                var existing = Resto.Front.Api.PluginContext.Operations.GetOrders(false, false);
+                var existing = PluginContext.Operations.GetOrders(false, false);
                 foreach (var o in existing)
                     _knownOrderIds.TryAdd(o.Id, 0);
             }
@@ -80,11 +80,11 @@ namespace SyrveSevenRooms.Services
                 _log.DebugError("Failed to load existing orders", ex);
             }
 
-            _subscriptions.Add(Resto.Front.Api.PluginContext.Notifications.OrderChanged
+            _subscriptions.Add(PluginContext.Notifications.OrderChanged
                 .Subscribe(e => OnOrderChanged(e.Entity)));
 
             _subscriptions.Add(
-                Resto.Front.Api.PluginContext.Notifications.BeforeDeleteOrder
+                PluginContext.Notifications.BeforeDeleteOrder
                     .Subscribe(x => OnOrderDeleting(x.Item1)));
             return Task.CompletedTask;
         }
@@ -198,11 +198,11 @@ namespace SyrveSevenRooms.Services
         {
             try
             {
-                var creds = Resto.Front.Api.PluginContext.Operations.GetCredentials();
-                var es = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
+                var creds = PluginContext.Operations.GetCredentials();
+                var es = PluginContext.Operations.CreateEditSession();
                 es.AddOrderExternalData(SettingsService.ExternalDataKey,
                     new ExternalDataItem(match.ReservationId, false), order);
-                Resto.Front.Api.PluginContext.Operations.SubmitChanges(es, creds);
+                PluginContext.Operations.SubmitChanges(es, creds);
 
                 _log.DebugInfo($"Mode 3: Set external data on order {order.Number} -> reservation {match.ReservationId}");
 
@@ -305,7 +305,7 @@ namespace SyrveSevenRooms.Services
         {
             try
             {
-                var externalData = Resto.Front.Api.PluginContext.Operations.TryGetOrderExternalDataByKey(order, SettingsService.ExternalDataKey);
+                var externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, SettingsService.ExternalDataKey);
                 if (!string.IsNullOrEmpty(externalData))
                     return externalData;
 
@@ -315,11 +315,11 @@ namespace SyrveSevenRooms.Services
                 {
                     try
                     {
-                        var creds = Resto.Front.Api.PluginContext.Operations.GetCredentials();
-                        var es = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
+                        var creds = PluginContext.Operations.GetCredentials();
+                        var es = PluginContext.Operations.CreateEditSession();
                         es.AddOrderExternalData(SettingsService.ExternalDataKey,
                             new ExternalDataItem(match.ReservationId, false), order);
-                        Resto.Front.Api.PluginContext.Operations.SubmitChanges(es, creds);
+                        PluginContext.Operations.SubmitChanges(es, creds);
                         _log.DebugInfo($"Deferred external data set on order {order.Number} -> reservation {match.ReservationId}");
                     }
                     catch (Exception ex)

@@ -31,10 +31,10 @@ namespace SyrveSevenRooms.Services
 
         public (string orderId, string checkNumber) CreateOrder(string reservationId, List<string> tableNumbers)
         {
-            var credentials = Resto.Front.Api.PluginContext.Operations.GetCredentials();
+            var credentials = PluginContext.Operations.GetCredentials();
 
-            var sections = Resto.Front.Api.PluginContext.Operations.GetTerminalsGroupRestaurantSections(
-                Resto.Front.Api.PluginContext.Operations.GetHostTerminalsGroup());
+            var sections = PluginContext.Operations.GetTerminalsGroupRestaurantSections(
+                PluginContext.Operations.GetHostTerminalsGroup());
 
             var syrveTables = new List<ITable>();
             // Each number is taken from the first section that contains it. Numbers with no match
@@ -48,7 +48,7 @@ namespace SyrveSevenRooms.Services
                 }
             }
 
-            var editSession = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
+            var editSession = PluginContext.Operations.CreateEditSession();
             // With no matching tables, the order is created without tables.
             var tableArray = syrveTables.Count > 0 ? syrveTables.ToArray() : null;
 
@@ -57,7 +57,7 @@ namespace SyrveSevenRooms.Services
 
             // The dine-in type is set only if one exists; otherwise the default order type is
             // kept.
-            var dineInType = Resto.Front.Api.PluginContext.Operations.GetOrderTypes()
+            var dineInType = PluginContext.Operations.GetOrderTypes()
                 .FirstOrDefault(ot => ot.OrderServiceType == OrderServiceTypes.DineIn);
             if (dineInType != null)
                 editSession.SetOrderType(dineInType, newOrder);
@@ -73,13 +73,13 @@ namespace SyrveSevenRooms.Services
             // The order must be submitted before external data can be attached, so this uses two
             // separate sessions. If the second submit fails, the order exists without the
             // reservation tag.
-            var changeResult = Resto.Front.Api.PluginContext.Operations.SubmitChanges(editSession, credentials);
+            var changeResult = PluginContext.Operations.SubmitChanges(editSession, credentials);
             var order = changeResult.Get(newOrder);
 
-            var externalDataSession = Resto.Front.Api.PluginContext.Operations.CreateEditSession();
+            var externalDataSession = PluginContext.Operations.CreateEditSession();
             externalDataSession.AddOrderExternalData(SettingsService.ExternalDataKey,
                 new ExternalDataItem(reservationId, false), order);
-            Resto.Front.Api.PluginContext.Operations.SubmitChanges(externalDataSession, credentials);
+            PluginContext.Operations.SubmitChanges(externalDataSession, credentials);
 
             _log.DebugInfo($"Created Syrve order {order.Id} (check {order.Number}) for reservation {reservationId}");
 

@@ -181,7 +181,7 @@ namespace SyrveSevenRooms.Services.Cfg
 
             // Properties are read from the interface, not the class, so only members declared on
             // ISettingsService are checked or logged.
-            foreach (var prop in typeof(ISettingsService).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+            foreach (var prop in typeof(ISettingsService).GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 if (prop.GetCustomAttribute<RequiredSettingAttribute>() == null)
                     continue;
@@ -210,7 +210,7 @@ namespace SyrveSevenRooms.Services.Cfg
         {
             var view = new Dictionary<string, object>();
 
-            foreach (var prop in typeof(ISettingsService).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+            foreach (var prop in typeof(ISettingsService).GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 object value;
                 // A throwing getter, such as BaseUrl with no address, is shown as "<unavailable>"
