@@ -37,7 +37,7 @@ namespace SyrveSevenRooms.Services.BasketItemMapping
                 Tips = 0,
                 Total = total,
                 AdminFee = 0,
-                StartTime = order.OpenTime.ToUniversalTime().ToSortable(),
+                StartTime = order.OpenTime.ToSortable(),
                 EndTime = status == "CLOSED" ? DateTime.UtcNow.ToSortable() : null,
                 EmployeeName = order.Waiter?.Name,
                 EmployeeId = order.Waiter?.Id.ToString(),

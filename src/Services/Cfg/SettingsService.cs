@@ -83,7 +83,7 @@ namespace SyrveSevenRooms.Services.Cfg
         public int ManualLockHours => Settings.Default.ManualLockHours;
 
         /// <summary>
-        /// Максимальное число попыток доставки записи из outbox до того, как транзиентная ошибка становится пермanentной.
+        /// Максимальное число попыток доставки записи из outbox до того, как транзиентная ошибка становится перманентной.
         /// </summary>
         public int OutboxMaxRetries => Settings.Default.OutboxMaxRetries;
 
@@ -167,7 +167,7 @@ namespace SyrveSevenRooms.Services.Cfg
             _log.StartMethod();
             // The settings dump goes through the safe view so values marked sensitive are never
             // logged in clear.
-            _log.DebugInfo($"Current settings:", BuildLogSafeView());
+            _log.DebugInfo("Current settings:", BuildLogSafeView());
             var result = CheckRequiredSettings(out error);
             _log.FinishMethod();
 
