@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using SyrveSevenRooms.Data;
@@ -26,8 +28,8 @@ namespace SyrveSevenRooms.Services
         /// void so that late updates for that check are ignored.
         /// </summary>
         private readonly ConcurrentDictionary<string, byte> _voidedChecks = new ConcurrentDictionary<string, byte>();
-        private readonly ConcurrentDictionary<string, System.Threading.Timer> _debounceTimers
-            = new ConcurrentDictionary<string, System.Threading.Timer>();
+        private readonly ConcurrentDictionary<string, Timer> _debounceTimers
+            = new ConcurrentDictionary<string, Timer>();
         private readonly ConcurrentDictionary<string, BasketUpdatePayload> _pendingBaskets
             = new ConcurrentDictionary<string, BasketUpdatePayload>();
         private readonly ConcurrentDictionary<string, string> _pendingReservationIds
@@ -79,7 +81,7 @@ namespace SyrveSevenRooms.Services
             // With 500 ms and updates at 0, 300 and 600 ms, one basket is sent at about 1100 ms.
             if (_debounceTimers.TryGetValue(checkKey, out var existing))
             {
-                existing.Change(delayMs, System.Threading.Timeout.Infinite);
+                existing.Change(delayMs, Timeout.Infinite);
                 if (_settings.ExtendedLogs)
                     PluginLog.DebugInfo(_log, $"[VERBOSE] Debounce reset for check {checkKey} ({delayMs}ms)");
             }
@@ -87,7 +89,7 @@ namespace SyrveSevenRooms.Services
             {
                 // The check key is the timer state, and an infinite period makes the timer fire
                 // once.
-                var t = new System.Threading.Timer(OnDebounceElapsed, checkKey, delayMs, System.Threading.Timeout.Infinite);
+                var t = new Timer(OnDebounceElapsed, checkKey, delayMs, Timeout.Infinite);
                 _debounceTimers[checkKey] = t;
                 if (_settings.ExtendedLogs)
                     PluginLog.DebugInfo(_log, $"[VERBOSE] Debounce started for check {checkKey} ({delayMs}ms)");
@@ -112,8 +114,7 @@ namespace SyrveSevenRooms.Services
 
             // After 10 seconds the key is released so the check can be sent again; nothing waits
             // on this.
-            System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(10))
-                .ContinueWith(t => _voidedChecks.TryRemove(checkKey, out _));
+            Task.Delay(TimeSpan.FromSeconds(10)).ContinueWith(t => _voidedChecks.TryRemove(checkKey, out _));
         }
 
         public void FlushAll()

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using SyrveSevenRooms.Extensions;
@@ -109,7 +111,7 @@ namespace SyrveSevenRooms.SevenRoomsApi
             // The body is buffered before the first send so that identical bytes and content type
             // can be resent, because an HttpRequestMessage cannot be sent twice.
             byte[] contentBytes = null;
-            System.Net.Http.Headers.MediaTypeHeaderValue contentType = null;
+            MediaTypeHeaderValue contentType = null;
             if (request.Content != null)
             {
                 contentBytes = request.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
@@ -146,7 +148,7 @@ namespace SyrveSevenRooms.SevenRoomsApi
         /// Resends while the status stays 429, up to MaxRetries times, which means at most four
         /// sends in total; the response from the last attempt is returned whatever its status.
         /// </summary>
-        private (HttpResponseMessage, string) ApplyRateLimitBackoff(HttpResponseMessage response, string body, HttpMethod method, Uri uri, byte[] contentBytes, System.Net.Http.Headers.MediaTypeHeaderValue contentType)
+        private (HttpResponseMessage, string) ApplyRateLimitBackoff(HttpResponseMessage response, string body, HttpMethod method, Uri uri, byte[] contentBytes, MediaTypeHeaderValue contentType)
         {
             for (var attempt = 0; attempt < MaxRetries && response.StatusCode == (HttpStatusCode)HttpStatusTooManyRequests; attempt++)
             {
@@ -154,13 +156,13 @@ namespace SyrveSevenRooms.SevenRoomsApi
                 // to 14s.
                 var delay = (int)Math.Pow(2, attempt + 1);
                 PluginLog.DebugWarn(_log, $"Rate limited (429), retrying in {delay}s (attempt {attempt + 1}/{MaxRetries})");
-                System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(delay)).GetAwaiter().GetResult();
+                Task.Delay(TimeSpan.FromSeconds(delay)).GetAwaiter().GetResult();
                 (response, body) = DoSend(CreateRetryRequest(method, uri, contentBytes, contentType));
             }
             return (response, body);
         }
 
-        private HttpRequestMessage CreateRetryRequest(HttpMethod method, Uri uri, byte[] contentBytes, System.Net.Http.Headers.MediaTypeHeaderValue contentType)
+        private HttpRequestMessage CreateRetryRequest(HttpMethod method, Uri uri, byte[] contentBytes, MediaTypeHeaderValue contentType)
         {
             var msg = new HttpRequestMessage(method, uri);
             // The token is read when the retry is built, so a resend after a 401 carries the new
